@@ -97,7 +97,7 @@ namespace DaltaVio
         void OnDestroy()
         {
             configWatcher?.Dispose();
-            harmony?.UnpatchSelf();
+            harmony?.UnpatchAll(PluginGuid);
         }
     }
 }
