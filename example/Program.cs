@@ -9,7 +9,8 @@ using UnityEngine;
 using Object = UnityEngine.Object;
 
 var configFile = Path.Combine(Paths.ConfigPath, "com.obvivia.valheim.talnerelprogressionscaling.cfg");
-File.Delete(configFile);                             // each run starts from the defaults
+if (File.Exists(configFile))
+    File.Delete(configFile);                         // each run starts from the defaults
 Host.LoadPlugin(Paths.ConfigPath);
 Console.WriteLine($"Settings file: {configFile}");
 Host.StartSession(server: true);
