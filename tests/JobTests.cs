@@ -181,6 +181,17 @@ public class TalnerelClearTests : Session
     }
 
     [Theory]
+    [InlineData("[2 - General]\nEnabled = false\n")]
+    [InlineData("[1 - Steps]\nGammeltrollsPerStep = 0\n")]
+    public void No_Gammeltroll_when_disabled_or_none_per_step(string config)
+    {
+        Start(config);
+        PersistentEventSystem.instance.RPC_RequestStartEvent(1, 0, Ice);
+        Assert.Equal(1, Clears());
+        Assert.Empty(Saved("TrollFrost"));
+    }
+
+    [Theory]
     [InlineData("Wolf", "Placed 1 Wolf")]
     [InlineData("Nothing", "No Gammeltroll prefab found")]
     public void PrefabName_chooses_the_Gammeltroll(string prefab, string logged)
