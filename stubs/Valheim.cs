@@ -99,7 +99,6 @@ public class ZDOMan
 
 public class ZNetView : MonoBehaviour
 {
-    public static bool m_ghostInit;
     ZDO m_zdo;
 
     void Awake()
@@ -108,9 +107,9 @@ public class ZNetView : MonoBehaviour
         ZDOMan.instance.m_objects.Add(m_zdo);
     }
 
-    // A ghost is created only to be saved: its ZDO outlives the object.
-    public static void StartGhostInit() => m_ghostInit = true;
-    public static void FinishGhostInit() => m_ghostInit = false;
+    // A ghost is created only to be saved; here every ZDO outlives its object already.
+    public static void StartGhostInit() { }
+    public static void FinishGhostInit() { }
 
     public ZDO GetZDO() => m_zdo;
 }
