@@ -29,7 +29,7 @@ namespace DaltaVio
             var prefab = FindPrefab();
             if (prefab == null)
             {
-                Plugin.Log.LogWarning("No Gammeltroll prefab found (looked for a creature named $enemy_trollfrost). Set [3 - Gammeltrolls] PrefabName in the config.");
+                Plugin.Log.LogWarning($"No Gammeltroll prefab found (looked for a creature named {NameToken}). Set [3 - Gammeltrolls] PrefabName in the config.");
                 return;
             }
 

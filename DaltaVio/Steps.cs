@@ -55,7 +55,7 @@ namespace DaltaVio
         {
             get
             {
-                if (ZoneSystem.instance == null || !ZoneSystem.instance.GetGlobalKey("mps_talnerelclears", out var value))
+                if (ZoneSystem.instance == null || !ZoneSystem.instance.GetGlobalKey(Progression.ClearCountKey, out var value))
                     return 0;
                 return SettingsSync.Current.CapSteps(Progression.ParseClearCount(value));
             }
