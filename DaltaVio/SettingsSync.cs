@@ -1,6 +1,7 @@
 using HarmonyLib;
 using System;
 using System.IO;
+using BepInEx.Configuration;
 using DaltaVio.Core;
 using UnityEngine;
 
@@ -64,12 +65,12 @@ namespace DaltaVio
     {
         const float Delay = 1f;
 
-        readonly BepInEx.Configuration.ConfigFile config;
+        readonly ConfigFile config;
         readonly FileSystemWatcher watcher;
         volatile bool changed;
         float reloadAt = -1f;
 
-        public ConfigWatcher(BepInEx.Configuration.ConfigFile config)
+        public ConfigWatcher(ConfigFile config)
         {
             this.config = config;
 

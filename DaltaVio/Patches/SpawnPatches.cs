@@ -165,9 +165,8 @@ namespace DaltaVio.Patches
         // True while a persistent event is active at the area.
         static bool IsInInvasion(SpawnArea area)
         {
-            var position = area.transform.position;
             return PersistentEventSystem.instance != null
-                && PersistentEventSystem.instance.GetActiveEvent(position) != null;
+                && PersistentEventSystem.instance.GetActiveEvent(area.transform.position) != null;
         }
     }
 
@@ -211,7 +210,7 @@ namespace DaltaVio.Patches
             Changed.Clear();
             var settings = SettingsSync.Current;
             var multiplier = Steps.SpawnMultiplier;
-            if ((multiplier <= 1f || spawners == null) || eventSpawners)
+            if (multiplier <= 1f || spawners == null || eventSpawners)
                 return;
 
             var zone = ZoneSystem.GetZone(__instance.transform.position);
